@@ -43,19 +43,13 @@ namespace dradaria.agent.framework.util
         // Set by the host; a null value removes it.
         public static void SetRegKey64(Hive hive, string key, string valueName, object value)
         {
-            lock (values)
-            {
-                values[hive + "\\" + key + "\\" + valueName] = value;
-            }
+            values[hive + "\\" + key + "\\" + valueName] = value;
         }
 
         public static string ReadRegKey64(Hive hive, string key, string valueName)
         {
-            lock (values)
-            {
-                object value;
-                return values.TryGetValue(hive + "\\" + key + "\\" + valueName, out value) ? Convert.ToString(value) : null;
-            }
+            object value;
+            return values.TryGetValue(hive + "\\" + key + "\\" + valueName, out value) ? Convert.ToString(value) : null;
         }
 
         public static string ReadRegKey64Numeric(Hive hive, string key, string valueName)

@@ -172,17 +172,14 @@ namespace Microsoft.UpdateServices.Administration
 
         public CleanupResults PerformCleanup(CleanupScope scope)
         {
-            lock (server)
-            {
-                CleanupResults results = new CleanupResults();
-                results.SupersededUpdatesDeclined = Take(scope.DeclineSupersededUpdates, "Declining superseded updates", ref server.SupersededUpdates);
-                results.ExpiredUpdatesDeclined = Take(scope.DeclineExpiredUpdates, "Declining expired updates", ref server.ExpiredUpdates);
-                results.ObsoleteUpdatesDeleted = Take(scope.CleanupObsoleteUpdates, "Deleting obsolete updates", ref server.ObsoleteUpdates);
-                results.UpdatesCompressed = Take(scope.CompressUpdates, "Compressing updates", ref server.UpdatesToCompress);
-                results.ObsoleteComputersDeleted = Take(scope.CleanupObsoleteComputers, "Deleting obsolete computers", ref server.ObsoleteComputers);
-                results.DiskSpaceFreed = Take(scope.CleanupUnneededContentFiles, "Deleting unneeded content files", ref server.UnneededContentBytes);
-                return results;
-            }
+            CleanupResults results = new CleanupResults();
+            results.SupersededUpdatesDeclined = Take(scope.DeclineSupersededUpdates, "Declining superseded updates", ref server.SupersededUpdates);
+            results.ExpiredUpdatesDeclined = Take(scope.DeclineExpiredUpdates, "Declining expired updates", ref server.ExpiredUpdates);
+            results.ObsoleteUpdatesDeleted = Take(scope.CleanupObsoleteUpdates, "Deleting obsolete updates", ref server.ObsoleteUpdates);
+            results.UpdatesCompressed = Take(scope.CompressUpdates, "Compressing updates", ref server.UpdatesToCompress);
+            results.ObsoleteComputersDeleted = Take(scope.CleanupObsoleteComputers, "Deleting obsolete computers", ref server.ObsoleteComputers);
+            results.DiskSpaceFreed = Take(scope.CleanupUnneededContentFiles, "Deleting unneeded content files", ref server.UnneededContentBytes);
+            return results;
         }
 
         // Raises a progress event and removes what there is when the option is set.
