@@ -40,16 +40,21 @@ namespace dradaria.agent.framework.util
 
         private static readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-        // Set by the host; a null value removes it.
+        // Set by the host; a null value reads as absent.
         public static void SetRegKey64(Hive hive, string key, string valueName, object value)
         {
-            values[hive + "\\" + key + "\\" + valueName] = value;
+            values[PathOf(hive, key, valueName)] = value;
         }
 
         public static string ReadRegKey64(Hive hive, string key, string valueName)
         {
             object value;
-            return values.TryGetValue(hive + "\\" + key + "\\" + valueName, out value) ? Convert.ToString(value) : null;
+            return values.TryGetValue(PathOf(hive, key, valueName), out value) ? Convert.ToString(value) : null;
+        }
+
+        private static string PathOf(Hive hive, string key, string valueName)
+        {
+            return hive + "\\" + key + "\\" + valueName;
         }
 
         public static string ReadRegKey64Numeric(Hive hive, string key, string valueName)
