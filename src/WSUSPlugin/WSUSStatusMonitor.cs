@@ -1,10 +1,6 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
-using System.Xml.Schema;
-using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using Microsoft.UpdateServices.Administration;
-using dradaria.agent.framework.rpc;
 using WSUSManager;
 using System.DirectoryServices;
 using dradaria.agent.framework;
@@ -175,7 +171,7 @@ namespace WSUSModule
             String IISIndexValue;
             try
             {
-                String PortNumberValue = RegistryUtil.ReadRegKey64Numeric(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, configKeyStatus, PortNumberKey); ;
+                String PortNumberValue = RegistryUtil.ReadRegKey64Numeric(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, configKeyStatus, PortNumberKey);
                 if (string.IsNullOrEmpty(PortNumberValue))
                 {
                     PortNumberValue = "80";
@@ -281,7 +277,7 @@ namespace WSUSModule
                 ScanDetails.WS_DETECTEDERROR = "1";
                 if (this.Logger.IsInfoEnabled)
                 {
-                    this.Logger.InfoFormat("TaskID : {0}, Error detected: {1}", TaskID.ToString(), ScanDetails.WS_DETECTEDERRORMSG.ToString());
+                    this.Logger.InfoFormat("TaskID : {0}, Error detected: {1}", TaskID.ToString(), ScanDetails.WS_DETECTEDERRORMSG);
                 }
             }
         }
