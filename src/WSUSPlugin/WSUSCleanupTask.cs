@@ -2,8 +2,11 @@ using System;
 using System.Collections;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework;
+using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.serverproxy;
 using Microsoft.UpdateServices.Administration;
-using System.Threading; 
+using System.Threading;
+using WSUSManager;
 
 
 namespace WSUSModule
@@ -70,10 +73,8 @@ namespace WSUSModule
                 cleanupScope.DeclineSupersededUpdates = Boolean.Parse((String)parameterTable["declineSupersededUpdates"]);
                 cleanupScope.CompressUpdates = true;
 
-                IUpdateServer wsus = AdminProxy.GetUpdateServer(WSUSManager.WSUSServerConfigData.Instance.IP, false, WSUSManager.WSUSServerConfigData.Instance.Port);
-                IUpdateServerConfiguration configuration = null;
-
-                configuration = wsus.GetConfiguration();
+                IUpdateServer wsus = AdminProxy.GetUpdateServer(WSUSServerConfigData.Instance.IP, false, WSUSServerConfigData.Instance.Port);
+                IUpdateServerConfiguration configuration = wsus.GetConfiguration();
 
                 UpdateServerConfigurationState configState = configuration.GetUpdateServerConfigurationState();
 
@@ -103,7 +104,7 @@ namespace WSUSModule
                 }
                 else
                 {
-                    string logStr = string.Concat("WSUS server is not ready for cleanup(Busy).");
+                    string logStr = "WSUS server is not ready for cleanup(Busy).";
                     if (Logger.IsInfoEnabled)
                     {
                         Logger.InfoFormat("Task ID = {0}, LaunchCleanUp: {1}", TaskID, logStr);
@@ -144,16 +145,16 @@ namespace WSUSModule
 
         private void Submitresult(String ResponseState, String ErrorMsg, int TaskID, DateTime startTime, DateTime finishTime)
         {
-            dradaria.agent.framework.serverproxy.T_RemoteExecutionTaskResult rsltSET1 = new dradaria.agent.framework.serverproxy.T_RemoteExecutionTaskResult();
+            T_RemoteExecutionTaskResult rsltSET1 = new T_RemoteExecutionTaskResult();
             rsltSET1.RemoteExecutionTaskID = TaskID;
 
-            if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_IN_PROGRESS.ToString()))
+            if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_IN_PROGRESS))
             {
                 rsltSET1.Status = ResponseState;
                 if (!string.IsNullOrEmpty(ErrorMsg))
                 {
                     ArrayList arrL1 = new ArrayList();
-                    dradaria.agent.framework.serverproxy.T_ActivityResult3 actResult1 = new dradaria.agent.framework.serverproxy.T_ActivityResult3();
+                    T_ActivityResult3 actResult1 = new T_ActivityResult3();
                     actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                     actResult1.Message = ErrorMsg;
                     actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_IN_PROGRESS;
@@ -161,15 +162,15 @@ namespace WSUSModule
                     arrL1.Add(actResult1);
                     if (arrL1.Count > 0)
                     {
-                        rsltSET1.DeviceResults = (dradaria.agent.framework.serverproxy.T_ActivityResult[])arrL1.ToArray(typeof(dradaria.agent.framework.serverproxy.T_ActivityResult));
+                        rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
                     }
                 }
             }
-            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED.ToString()))
+            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED))
             {
                 rsltSET1.Status = ResponseState;
                 ArrayList arrL1 = new ArrayList();
-                dradaria.agent.framework.serverproxy.T_ActivityResult3 actResult1 = new dradaria.agent.framework.serverproxy.T_ActivityResult3();
+                T_ActivityResult3 actResult1 = new T_ActivityResult3();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS;
                 actResult1.return_code = RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS_CODE;
@@ -179,14 +180,14 @@ namespace WSUSModule
                 arrL1.Add(actResult1);
                 if (arrL1.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (dradaria.agent.framework.serverproxy.T_ActivityResult[])arrL1.ToArray(typeof(dradaria.agent.framework.serverproxy.T_ActivityResult));
+                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
                 }
             }
-            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_FAILED.ToString()))
+            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_FAILED))
             {
                 rsltSET1.Status = ResponseState;
                 ArrayList arrL1 = new ArrayList();
-                dradaria.agent.framework.serverproxy.T_ActivityResult3 actResult1 = new dradaria.agent.framework.serverproxy.T_ActivityResult3();
+                T_ActivityResult3 actResult1 = new T_ActivityResult3();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_FAILED;
                 actResult1.return_code = RemoteExecutionTaskKeys.T_ACTIVITY_FAILURE_CODE;
@@ -196,29 +197,29 @@ namespace WSUSModule
                 arrL1.Add(actResult1);
                 if (arrL1.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (dradaria.agent.framework.serverproxy.T_ActivityResult[])arrL1.ToArray(typeof(dradaria.agent.framework.serverproxy.T_ActivityResult));
+                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
                 }
             }
-            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_SCHEDULED.ToString()))
+            else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_SCHEDULED))
             {
                 rsltSET1.Status = ResponseState;
                 ArrayList arrL1 = new ArrayList();
-                dradaria.agent.framework.serverproxy.T_ActivityResult actResult1 = new dradaria.agent.framework.serverproxy.T_ActivityResult();
+                T_ActivityResult actResult1 = new T_ActivityResult();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_SCHEDULED;
                 actResult1.Message = ErrorMsg;
                 arrL1.Add(actResult1);
                 if (arrL1.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (dradaria.agent.framework.serverproxy.T_ActivityResult[])arrL1.ToArray(typeof(dradaria.agent.framework.serverproxy.T_ActivityResult));
+                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
                 }
             }
 
             ArrayList arrL = new ArrayList();
             arrL.Add(rsltSET1);
-            DTOResponse dtoresponse1 = new DTOResponse((dradaria.agent.framework.serverproxy.T_RemoteExecutionTaskResult[])arrL.ToArray(typeof(dradaria.agent.framework.serverproxy.T_RemoteExecutionTaskResult)), TaskID);
+            DTOResponse dtoresponse1 = new DTOResponse((T_RemoteExecutionTaskResult[])arrL.ToArray(typeof(T_RemoteExecutionTaskResult)), TaskID);
 
-            dradaria.agent.framework.rpc.DataSender sender = dradaria.agent.framework.rpc.DataSender.getInstance();
+            DataSender sender = DataSender.getInstance();
             sender.EnqueueForSubmit(dtoresponse1, TaskID);
         }
 
