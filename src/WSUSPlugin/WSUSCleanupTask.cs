@@ -138,89 +138,89 @@ namespace WSUSModule
             Submitresult(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_IN_PROGRESS, e.ProgressInfo, TaskID);
         }
 
-        private void Submitresult(String ResponseState, String ErrorMsg, int TaskID)
+        private void Submitresult(String ResponseState, String Message, int TaskID)
         {
-            Submitresult(ResponseState, ErrorMsg, TaskID, System.DateTime.Now, System.DateTime.Now);
+            Submitresult(ResponseState, Message, TaskID, System.DateTime.Now, System.DateTime.Now);
         }
 
-        private void Submitresult(String ResponseState, String ErrorMsg, int TaskID, DateTime startTime, DateTime finishTime)
+        private void Submitresult(String ResponseState, String Message, int TaskID, DateTime startTime, DateTime finishTime)
         {
-            T_RemoteExecutionTaskResult rsltSET1 = new T_RemoteExecutionTaskResult();
-            rsltSET1.RemoteExecutionTaskID = TaskID;
+            T_RemoteExecutionTaskResult taskResult = new T_RemoteExecutionTaskResult();
+            taskResult.RemoteExecutionTaskID = TaskID;
 
             if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_IN_PROGRESS))
             {
-                rsltSET1.Status = ResponseState;
-                if (!string.IsNullOrEmpty(ErrorMsg))
+                taskResult.Status = ResponseState;
+                if (!string.IsNullOrEmpty(Message))
                 {
-                    ArrayList arrL1 = new ArrayList();
+                    ArrayList deviceResults = new ArrayList();
                     T_ActivityResult3 actResult1 = new T_ActivityResult3();
                     actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
-                    actResult1.Message = ErrorMsg;
+                    actResult1.Message = Message;
                     actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_IN_PROGRESS;
                     actResult1.return_code = RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS_CODE;
-                    arrL1.Add(actResult1);
-                    if (arrL1.Count > 0)
+                    deviceResults.Add(actResult1);
+                    if (deviceResults.Count > 0)
                     {
-                        rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
+                        taskResult.DeviceResults = (T_ActivityResult[])deviceResults.ToArray(typeof(T_ActivityResult));
                     }
                 }
             }
             else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED))
             {
-                rsltSET1.Status = ResponseState;
-                ArrayList arrL1 = new ArrayList();
+                taskResult.Status = ResponseState;
+                ArrayList deviceResults = new ArrayList();
                 T_ActivityResult3 actResult1 = new T_ActivityResult3();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS;
                 actResult1.return_code = RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS_CODE;
-                actResult1.Message = ErrorMsg;
+                actResult1.Message = Message;
                 actResult1.start_time = startTime.ToUniversalTime();
                 actResult1.finish_time = finishTime.ToUniversalTime();
-                arrL1.Add(actResult1);
-                if (arrL1.Count > 0)
+                deviceResults.Add(actResult1);
+                if (deviceResults.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
+                    taskResult.DeviceResults = (T_ActivityResult[])deviceResults.ToArray(typeof(T_ActivityResult));
                 }
             }
             else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_FAILED))
             {
-                rsltSET1.Status = ResponseState;
-                ArrayList arrL1 = new ArrayList();
+                taskResult.Status = ResponseState;
+                ArrayList deviceResults = new ArrayList();
                 T_ActivityResult3 actResult1 = new T_ActivityResult3();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_FAILED;
                 actResult1.return_code = RemoteExecutionTaskKeys.T_ACTIVITY_FAILURE_CODE;
-                actResult1.Message = ErrorMsg;
+                actResult1.Message = Message;
                 actResult1.start_time = startTime.ToUniversalTime();
                 actResult1.finish_time = finishTime.ToUniversalTime();
-                arrL1.Add(actResult1);
-                if (arrL1.Count > 0)
+                deviceResults.Add(actResult1);
+                if (deviceResults.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
+                    taskResult.DeviceResults = (T_ActivityResult[])deviceResults.ToArray(typeof(T_ActivityResult));
                 }
             }
             else if (ResponseState.Equals(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_SCHEDULED))
             {
-                rsltSET1.Status = ResponseState;
-                ArrayList arrL1 = new ArrayList();
+                taskResult.Status = ResponseState;
+                ArrayList deviceResults = new ArrayList();
                 T_ActivityResult actResult1 = new T_ActivityResult();
                 actResult1.DeviceURI = RemoteExecutionTaskKeys.IP_127_0_0_1;
                 actResult1.Status = RemoteExecutionTaskKeys.T_ACTIVITY_SCHEDULED;
-                actResult1.Message = ErrorMsg;
-                arrL1.Add(actResult1);
-                if (arrL1.Count > 0)
+                actResult1.Message = Message;
+                deviceResults.Add(actResult1);
+                if (deviceResults.Count > 0)
                 {
-                    rsltSET1.DeviceResults = (T_ActivityResult[])arrL1.ToArray(typeof(T_ActivityResult));
+                    taskResult.DeviceResults = (T_ActivityResult[])deviceResults.ToArray(typeof(T_ActivityResult));
                 }
             }
 
-            ArrayList arrL = new ArrayList();
-            arrL.Add(rsltSET1);
-            DTOResponse dtoresponse1 = new DTOResponse((T_RemoteExecutionTaskResult[])arrL.ToArray(typeof(T_RemoteExecutionTaskResult)), TaskID);
+            ArrayList taskResults = new ArrayList();
+            taskResults.Add(taskResult);
+            DTOResponse dtoresponse = new DTOResponse((T_RemoteExecutionTaskResult[])taskResults.ToArray(typeof(T_RemoteExecutionTaskResult)), TaskID);
 
             DataSender sender = DataSender.getInstance();
-            sender.EnqueueForSubmit(dtoresponse1, TaskID);
+            sender.EnqueueForSubmit(dtoresponse, TaskID);
         }
 
         private String GetCleanupResultString(CleanupResults cleanupResults)

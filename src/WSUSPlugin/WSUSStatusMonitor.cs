@@ -203,14 +203,14 @@ namespace WSUSModule
                 DirectoryEntry IISObj = new DirectoryEntry("IIS://localhost/w3svc/" + IISIndexValue);
                 PropertyValueCollection serverbindings = IISObj.Properties["ServerBindings"];
 
-                string[] SBIndexes = null;
+                string[] bindingParts = null;
                 if (serverbindings != null && serverbindings.Count > 0)
                 {
-                    string temp = serverbindings[0].ToString();
-                    SBIndexes = temp.Split(new char[] { ':' });                    
+                    string binding = serverbindings[0].ToString();
+                    bindingParts = binding.Split(new char[] { ':' });                    
                 }
 
-                IPAddress = SBIndexes[0];
+                IPAddress = bindingParts[0];
                 
                 IPAddress = string.IsNullOrEmpty(IPAddress) ? "127.0.0.1" : IPAddress;
 
@@ -339,12 +339,12 @@ namespace WSUSModule
 
             try
             {
-                string[] arrVer = DiscoveryConfig.Instance.WSUSVersionsSupported.Split(new char[] {','}, StringSplitOptions.RemoveEmptyEntries);
+                string[] supportedVersions = DiscoveryConfig.Instance.WSUSVersionsSupported.Split(new char[] {','}, StringSplitOptions.RemoveEmptyEntries);
 
 
-                foreach (string strTemp in arrVer)
+                foreach (string supportedVersion in supportedVersions)
                 {
-                    if (strTemp.Trim().Equals(WSUSServerVersion, StringComparison.CurrentCultureIgnoreCase))
+                    if (supportedVersion.Trim().Equals(WSUSServerVersion, StringComparison.CurrentCultureIgnoreCase))
                     {
                         _retVal = true;
                         
